@@ -1,0 +1,17 @@
+using System.Net;
+
+namespace SelvoToShared.Utilities
+{
+	public class WebRequestWrapper : IWebRequestWrapper
+	{
+		public WebRequest Create(string url)
+		{
+			return WebRequest.Create(url);
+		}
+
+		public WebResponse GetResponse(WebRequest request)
+		{
+			return request.GetResponse();
+		}
+	}
+}

@@ -22,6 +22,8 @@ public abstract class CredentialControllerBase
     protected JwtUser currentJwtUser;
     protected string sid;
 
+    protected IAuthenticationHandler AuthenticationHandler { get; set; }
+
     public CredentialControllerBase(string sid)
     {
         this.sid = sid;

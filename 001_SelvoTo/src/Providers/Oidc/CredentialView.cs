@@ -260,8 +260,8 @@ namespace SelvoTo.Providers.Oidc
                 // positions.
                 for (int i = 0; i < fields.Count; i++)
                 {
-                    // Fields with ControlType.None keep their state.
-                    if (fields[i].ControlType != ControlType.None)
+                    // Fields with ControlType.Default keep their state.
+                    if (fields[i].ControlType != ControlType.Default)
                     {
                         // Visibility is decided by HasFlag on the combined mask, so ControlType
                         // values must be distinct bit flags.

@@ -62,7 +62,7 @@ namespace SelvoTo.Providers.Oidc
                 currentJwtUser = null;
 
                 Logger.Write("authenticate user");
-                if (!AuthenticationHandler.Authenticate(ref currentJwtUser, ref statusMessage, SetStatus))
+                if (!AuthenticationHandler.Authenticate(ref currentJwtUser, out statusMessage, SetStatus))
                 {
                     view.SetView(ScreenView.LoginWelcome, this, events, statusMessage);
                     return -2147467259;
@@ -74,7 +74,7 @@ namespace SelvoTo.Providers.Oidc
                 Logger.Write("create user account");
                 // Account creation needs the authenticated user, so it must run after Authenticate
                 // succeeds.
-                if (!AuthenticationHandler.CreateUserAccount(currentJwtUser, ref statusMessage, SetStatus))
+                if (!AuthenticationHandler.CreateUserAccount(currentJwtUser, out statusMessage, SetStatus))
                 {
                     view.SetView(ScreenView.LoginWelcome, this, events, statusMessage);
                     return -2147467259;
@@ -150,7 +150,7 @@ namespace SelvoTo.Providers.Oidc
                     usage == _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_UNLOCK_WORKSTATION ||
                     usage == _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_CREDUI)
                 {
-                    if (!AuthenticationHandler.CreateWindowsSession(currentJwtUser, password, pin, pinConfirm, ref pcpcs, ref pcpgsr, ref statusMessage))
+                    if (!AuthenticationHandler.CreateWindowsSession(currentJwtUser, password, pin, pinConfirm, ref pcpcs, ref pcpgsr, out statusMessage))
                     {
                         // On failure the status text is shown and the response stays NOT_FINISHED,
                         // so the tile stays open for another try.

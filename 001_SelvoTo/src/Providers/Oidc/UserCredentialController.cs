@@ -56,7 +56,7 @@ namespace SelvoTo.Providers.Oidc
 
                 // Cleared first so a user from an earlier attempt cannot carry into this one.
                 currentJwtUser = null;
-                if (!AuthenticationHandler.Authenticate(ref currentJwtUser, ref statusMessage, SetStatus))
+                if (!AuthenticationHandler.Authenticate(ref currentJwtUser, out statusMessage, SetStatus))
                 {
                     view.SetView(ScreenView.LoginWelcome, this, events, statusMessage);
                     return -2147467259;
@@ -133,7 +133,7 @@ namespace SelvoTo.Providers.Oidc
                     usage == _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_UNLOCK_WORKSTATION ||
                     usage == _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_CREDUI)
                 {
-                    if (!AuthenticationHandler.StartWindowsSession(currentJwtUser, pin, pinConfirm, ref pcpcs, ref pcpgsr, ref statusMessage))
+                    if (!AuthenticationHandler.StartWindowsSession(currentJwtUser, pin, pinConfirm, ref pcpcs, ref pcpgsr, out statusMessage))
                     {
                         WriteStringAddrToPtr(ppszOptionalStatusText, statusMessage);
                         return 0;

@@ -1,0 +1,7 @@
+namespace SelvoToShared.Utilities
+{
+	public interface INetwork
+	{
+		bool IsOffline(string url);
+	}
+}

@@ -120,31 +120,26 @@ namespace SelvoToShared.Win32
 		}
 
 		/// <summary>
-		/// Records the account's PIN once its password is seen to sign the account on. Windows has no
-		/// public call for this, so the PIN is kept salted and hashed per account SID.
+		/// Records the account's PIN; its callers have just checked or set the password. Windows has
+		/// no public call for this, so the PIN is kept salted and hashed per account SID.
 		/// </summary>
 		public bool SetPIN(string password, string pin, out string error)
 		{
-			if (!ValidatePassword(password, out error))
-			{
-				return false;
-			}
-
 			using (var hash = new Rfc2898DeriveBytes(pin, PIN_SALT_SIZE, PIN_HASH_ITERATIONS))
 			{
 				registryHandler.AddItem(Registry.LocalMachine, PIN_KEY, sid,
 					Convert.ToBase64String(hash.Salt) + ":" + Convert.ToBase64String(hash.GetBytes(32)));
 			}
 
+			error = "";
 			return true;
 		}
 
 		/// <summary>
-		/// Drops the account's old PIN and records the new one with the account's new password.
+		/// Replaces the account's PIN after its password was reset; AddItem overwrites the old one.
 		/// </summary>
 		public bool ResetPIN(string password, string pin, out string message)
 		{
-			registryHandler.DeleteItem(Registry.LocalMachine, PIN_KEY, sid);
 			return SetPIN(password, pin, out message);
 		}
 

@@ -407,7 +407,8 @@ HANDLE CreateMailslotW(const uint16_t *name, uint32_t max_message_size, int32_t 
 		return INVALID_HANDLE_VALUE;
 	}
 	HANDLE handle = open_handle(MAILSLOT_SERVER, folder);
-	handles[handle_index(handle, MAILSLOT_SERVER)].read_timeout = read_timeout;
+	if (handle)
+		handles[handle_index(handle, MAILSLOT_SERVER)].read_timeout = read_timeout;
 	return handle;
 }
 

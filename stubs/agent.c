@@ -27,11 +27,7 @@ typedef struct {
 static FILE *open_state(const char *mode)
 {
 	char path[4200];
-	const char *file = getenv("SELVOTO_AGENT_STATE"), *temp = getenv("TMPDIR");
-	if (file && *file)
-		snprintf(path, sizeof path, "%s", file);
-	else
-		snprintf(path, sizeof path, "%s/selvoto-agent", temp && *temp ? temp : "/tmp");
+	env_path(path, sizeof path, "SELVOTO_AGENT_STATE", "selvoto-agent");
 	return fopen(path, mode);
 }
 
@@ -53,17 +49,30 @@ static char *read_state(void)
 	return text;
 }
 
-/* The value of the first line that starts with key (and, for a user's line, the name and a comma). */
-static const char *find_line(const char *text, const char *key, const char *name, char *value, size_t size)
+static const char *next_line(const char *line)
 {
-	for (const char *line = text; line && *line; line = strchr(line, '\n') ? strchr(line, '\n') + 1 : NULL) {
-		size_t key_length = strlen(key), name_length = name ? strlen(name) : 0;
-		if (strncmp(line, key, key_length) || (name && (strncasecmp(line + key_length, name, name_length) || line[key_length + name_length] != ',')))
-			continue;
-		snprintf(value, size, "%.*s", (int)strcspn(line + key_length, "\r\n"), line + key_length);
-		return line;
+	const char *end = strchr(line, '\n');
+	return end ? end + 1 : NULL;
+}
+
+/* Whether the line starts with key (and, for a user's line, the name, case ignored, and a comma). */
+static int line_is(const char *line, const char *key, const char *name)
+{
+	size_t key_length = strlen(key), name_length = name ? strlen(name) : 0;
+	return !strncmp(line, key, key_length)
+		&& (!name || (!strncasecmp(line + key_length, name, name_length) && line[key_length + name_length] == ','));
+}
+
+/* The value of the first line that line_is; 0 when there is none. */
+static int find_line(const char *text, const char *key, const char *name, char *value, size_t size)
+{
+	for (const char *line = text; line && *line; line = next_line(line)) {
+		if (line_is(line, key, name)) {
+			snprintf(value, size, "%.*s", (int)strcspn(line + strlen(key), "\r\n"), line + strlen(key));
+			return 1;
+		}
 	}
-	return NULL;
+	return 0;
 }
 
 static uint16_t *setting(const char *text, const char *key)
@@ -90,7 +99,7 @@ BOOL GetManagedUsers(int32_t timeout, MANAGED_USER **users, uint32_t *size, int3
 	*connected = text != NULL;
 	*size = 0;
 	*users = NULL;
-	for (const char *line = text; line && *line; line = strchr(line, '\n') ? strchr(line, '\n') + 1 : NULL) {
+	for (const char *line = text; line && *line; line = next_line(line)) {
 		char name[257];
 		uint32_t source;
 		if (sscanf(line, "user=%256[^,\n],%u", name, &source) != 2)
@@ -104,48 +113,32 @@ BOOL GetManagedUsers(int32_t timeout, MANAGED_USER **users, uint32_t *size, int3
 	return *connected;
 }
 
-/* Adds a local account with the next free RID and a random password; 0 when it could not. */
-static int add_account(const char *name)
+/* Adds a local account after the count read by find_account, with the next free RID and a random
+ * password; 0 when it could not. */
+static int add_account(const char *name, int count)
 {
-	char path[4200], line[1200], prefix[200] = "S-1-5-21-1000-1000-1000", password[33];
+	char prefix[200] = "S-1-5-21-1000-1000-1000";
 	unsigned rid = 1000, last;
-	accounts_path(path, sizeof path);
-	FILE *file = fopen(path, "r");
-	while (file && fgets(line, sizeof line, file)) {
-		char *sid = strchr(line, '\t'), *end = sid ? strrchr(sid + 1, '-') : NULL;
-		if (!end || end > strchr(sid + 1, '\t') || sscanf(end + 1, "%u", &last) != 1)
+	for (int i = 0; i < count; i++) {
+		char *end = strrchr(accounts[i].sid, '-');
+		if (!end || sscanf(end + 1, "%u", &last) != 1)
 			continue;
-		snprintf(prefix, sizeof prefix, "%.*s", (int)(end - sid - 1), sid + 1);
+		snprintf(prefix, sizeof prefix, "%.*s", (int)(end - accounts[i].sid), accounts[i].sid);
 		rid = last > rid ? last : rid;
 	}
-	if (file)
-		fclose(file);
 	unsigned char random[16];
 	int source = open("/dev/urandom", O_RDONLY);
-	if (source < 0 || read(source, random, sizeof random) != sizeof random)
+	if (count >= 512 || source < 0 || read(source, random, sizeof random) != sizeof random)
 		return 0;
 	close(source);
+	struct account *account = &accounts[count];
+	snprintf(account->name, sizeof account->name, "%s", name);
+	snprintf(account->sid, sizeof account->sid, "%s-%u", prefix, rid + 1);
+	snprintf(account->full_name, sizeof account->full_name, "%s", name);
 	for (int i = 0; i < 16; i++)
-		sprintf(password + 2 * i, "%02x", random[i]);
-	file = fopen(path, "a");
-	if (!file)
-		return 0;
-	fprintf(file, "%s\t%s-%u\t%s\t%s\n", name, prefix, rid + 1, name, password);
-	fclose(file);
+		sprintf(account->password + 2 * i, "%02x", random[i]);
+	write_accounts(accounts, count + 1);
 	return 1;
-}
-
-static int has_account(const char *name)
-{
-	char path[4200], line[1200];
-	accounts_path(path, sizeof path);
-	FILE *file = fopen(path, "r");
-	int found = 0;
-	while (file && !found && fgets(line, sizeof line, file))
-		found = !strncasecmp(line, name, strlen(name)) && line[strlen(name)] == '\t';
-	if (file)
-		fclose(file);
-	return found;
 }
 
 BOOL CreateUserAccount(int32_t timeout, const uint16_t *username, const uint16_t *id_token, uint32_t *status, uint32_t *password_source)
@@ -159,8 +152,9 @@ BOOL CreateUserAccount(int32_t timeout, const uint16_t *username, const uint16_t
 	if (find_line(text, "user=", name, value, sizeof value))
 		sscanf(strchr(value, ',') + 1, "%u", &source);
 	else {
-		source = has_account(name) ? SOURCE_LOCAL : SOURCE_FEDERATED;
-		if (source == SOURCE_FEDERATED && !add_account(name)) {
+		int count;
+		source = find_account(name, NULL, &count) ? SOURCE_LOCAL : SOURCE_FEDERATED;
+		if (source == SOURCE_FEDERATED && !add_account(name, count)) {
 			free(text);
 			free(name);
 			return 0;
@@ -179,10 +173,10 @@ BOOL CreateUserAccount(int32_t timeout, const uint16_t *username, const uint16_t
 /* Records the user's password hash, replacing one recorded before. */
 BOOL SetUserPassword(int32_t timeout, const uint16_t *username, const uint16_t *id_token, const uint16_t *password_hash, uint32_t hash_type, uint32_t *status)
 {
-	char *text = read_state(), *name = to_utf8(username), *hash = to_utf8(password_hash), value[300];
+	char *text = read_state(), *name = to_utf8(username), *hash = to_utf8(password_hash);
 	FILE *file = text ? open_state("w") : NULL;
-	for (const char *line = text; file && *line; line += strcspn(line, "\n") + (line[strcspn(line, "\n")] != 0)) {
-		if (line != find_line(line, "password=", name, value, sizeof value))
+	for (const char *line = text; file && line && *line; line = next_line(line)) {
+		if (!line_is(line, "password=", name))
 			fprintf(file, "%.*s\n", (int)strcspn(line, "\n"), line);
 	}
 	if (file) {

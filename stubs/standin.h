@@ -1,6 +1,7 @@
 /*
  * Stand-in helpers shared by windows.c (Windows' system DLLs) and agent.c (the agent's
- * CalvoLorGrpc.dll): where their plain-file state lives, and UTF-16 text as Mono marshals LPWStr.
+ * CalvoLorGrpc.dll): where their plain-file state lives, the local accounts file, and UTF-16 text
+ * as Mono marshals LPWStr.
  */
 #ifndef SELVOTO_STANDIN_H
 #define SELVOTO_STANDIN_H
@@ -12,24 +13,86 @@
 #include <strings.h>
 #include <sys/stat.h>
 
-/* A path under the folder that the environment variable names, or under the temp folder. */
+/* The path that the environment variable names, or the fallback name in the temp folder. */
+static void env_path(char *out, size_t size, const char *variable, const char *fallback)
+{
+	const char *path = getenv(variable), *temp = getenv("TMPDIR");
+	if (path && *path)
+		snprintf(out, size, "%s", path);
+	else
+		snprintf(out, size, "%s/%s", temp && *temp ? temp : "/tmp", fallback);
+}
+
+/* A path in the folder that the environment variable names (see env_path), made when missing. */
 static void state_path(char *out, size_t size, const char *variable, const char *fallback, const char *leaf)
 {
-	const char *root = getenv(variable);
-	const char *temp = getenv("TMPDIR");
 	char folder[4096];
-	if (root && *root)
-		snprintf(folder, sizeof folder, "%s", root);
-	else
-		snprintf(folder, sizeof folder, "%s/%s", temp && *temp ? temp : "/tmp", fallback);
+	env_path(folder, sizeof folder, variable, fallback);
 	mkdir(folder, 0700);
-	snprintf(out, size, "%s%s%s", folder, leaf ? "/" : "", leaf ? leaf : "");
+	snprintf(out, size, "%s/%s", folder, leaf);
 }
 
 /* The Windows stand-in's accounts file: one "name<TAB>SID<TAB>full name<TAB>password" line each. */
 static void accounts_path(char *out, size_t size)
 {
 	state_path(out, size, "SELVOTO_WINDOWS_STATE", "selvoto-windows", "accounts");
+}
+
+struct account {
+	char name[257], sid[200], full_name[257], password[257];
+};
+
+/* Reads up to max accounts; the count read. */
+static int read_accounts(struct account *accounts, int max)
+{
+	char path[4200], line[1200];
+	accounts_path(path, sizeof path);
+	FILE *file = fopen(path, "r");
+	int count = 0;
+	while (file && count < max && fgets(line, sizeof line, file)) {
+		line[strcspn(line, "\r\n")] = 0;
+		struct account *a = &accounts[count];
+		memset(a, 0, sizeof *a);
+		char *field[4] = { a->name, a->sid, a->full_name, a->password };
+		size_t size[4] = { sizeof a->name, sizeof a->sid, sizeof a->full_name, sizeof a->password };
+		char *rest = line;
+		for (int f = 0; f < 4 && rest; f++) {
+			char *tab = strchr(rest, '\t');
+			if (tab)
+				*tab = 0;
+			snprintf(field[f], size[f], "%s", rest);
+			rest = tab ? tab + 1 : NULL;
+		}
+		if (*a->name)
+			count++;
+	}
+	if (file)
+		fclose(file);
+	return count;
+}
+
+static void write_accounts(const struct account *accounts, int count)
+{
+	char path[4200];
+	accounts_path(path, sizeof path);
+	FILE *file = fopen(path, "w");
+	for (int i = 0; file && i < count; i++)
+		fprintf(file, "%s\t%s\t%s\t%s\n", accounts[i].name, accounts[i].sid, accounts[i].full_name, accounts[i].password);
+	if (file)
+		fclose(file);
+}
+
+static struct account accounts[512];
+
+/* The account whose name (case ignored) or SID matches; NULL when none. */
+static struct account *find_account(const char *name, const char *sid, int *count)
+{
+	*count = read_accounts(accounts, 512);
+	for (int i = 0; i < *count; i++) {
+		if ((name && !strcasecmp(accounts[i].name, name)) || (sid && !strcasecmp(accounts[i].sid, sid)))
+			return &accounts[i];
+	}
+	return NULL;
 }
 
 static size_t u16len(const uint16_t *text)

@@ -78,63 +78,6 @@ static BOOL fail(int error)
 
 /* ---- accounts ---- */
 
-struct account {
-	char name[257], sid[200], full_name[257], password[257];
-};
-
-/* Reads up to max accounts; the count read. */
-static int read_accounts(struct account *accounts, int max)
-{
-	char path[4200], line[1200];
-	accounts_path(path, sizeof path);
-	FILE *file = fopen(path, "r");
-	int count = 0;
-	while (file && count < max && fgets(line, sizeof line, file)) {
-		line[strcspn(line, "\r\n")] = 0;
-		struct account *a = &accounts[count];
-		memset(a, 0, sizeof *a);
-		char *field[4] = { a->name, a->sid, a->full_name, a->password };
-		size_t size[4] = { sizeof a->name, sizeof a->sid, sizeof a->full_name, sizeof a->password };
-		char *rest = line;
-		for (int f = 0; f < 4 && rest; f++) {
-			char *tab = strchr(rest, '\t');
-			if (tab)
-				*tab = 0;
-			snprintf(field[f], size[f], "%s", rest);
-			rest = tab ? tab + 1 : NULL;
-		}
-		if (*a->name)
-			count++;
-	}
-	if (file)
-		fclose(file);
-	return count;
-}
-
-static void write_accounts(const struct account *accounts, int count)
-{
-	char path[4200];
-	accounts_path(path, sizeof path);
-	FILE *file = fopen(path, "w");
-	for (int i = 0; file && i < count; i++)
-		fprintf(file, "%s\t%s\t%s\t%s\n", accounts[i].name, accounts[i].sid, accounts[i].full_name, accounts[i].password);
-	if (file)
-		fclose(file);
-}
-
-static struct account accounts[512];
-
-/* The account whose name (case ignored) or SID matches; NULL when none. */
-static struct account *find_account(const char *name, const char *sid, int *count)
-{
-	*count = read_accounts(accounts, 512);
-	for (int i = 0; i < *count; i++) {
-		if ((name && !strcasecmp(accounts[i].name, name)) || (sid && !strcasecmp(accounts[i].sid, sid)))
-			return &accounts[i];
-	}
-	return NULL;
-}
-
 /* "S-1-5-21-..." to its binary form; the size, or 0 when it isn't a SID. */
 static uint32_t sid_to_binary(const char *text, uint8_t *binary)
 {

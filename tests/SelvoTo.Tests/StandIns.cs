@@ -52,6 +52,23 @@ namespace SelvoTo.Tests
             return File.ReadAllText(AgentFile);
         }
 
+        /// <summary>
+        /// What the web sign-in returns: the identity's JSON or an error code; null, the window
+        /// closed.
+        /// </summary>
+        public static void WebLogin(string result)
+        {
+            var file = Path.Combine(Root, "weblogin.json");
+            if (result == null)
+            {
+                File.Delete(file);
+            }
+            else
+            {
+                File.WriteAllText(file, result);
+            }
+        }
+
         public static void AgentDown()
         {
             File.Delete(AgentFile);
@@ -67,6 +84,24 @@ namespace SelvoTo.Tests
         {
             Context = upAdviseContext;
             Changed.Set();
+            return 0;
+        }
+    }
+
+    internal class CredentialEvents : ICredentialProviderCredentialEvents
+    {
+        public Dictionary<uint, _CREDENTIAL_PROVIDER_FIELD_STATE> States = new Dictionary<uint, _CREDENTIAL_PROVIDER_FIELD_STATE>();
+        public Dictionary<uint, string> Strings = new Dictionary<uint, string>();
+
+        public int SetFieldState(ICredentialProviderCredential pcpc, uint dwFieldID, _CREDENTIAL_PROVIDER_FIELD_STATE cpfs)
+        {
+            States[dwFieldID] = cpfs;
+            return 0;
+        }
+
+        public int SetFieldString(ICredentialProviderCredential pcpc, uint dwFieldID, string psz)
+        {
+            Strings[dwFieldID] = psz;
             return 0;
         }
     }

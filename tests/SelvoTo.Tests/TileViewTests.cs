@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using SelvoTo.Interop;
@@ -16,24 +15,6 @@ namespace SelvoTo.Tests
     /// </summary>
     public class TileViewTests
     {
-        private class CredentialEvents : ICredentialProviderCredentialEvents
-        {
-            public Dictionary<uint, _CREDENTIAL_PROVIDER_FIELD_STATE> States = new Dictionary<uint, _CREDENTIAL_PROVIDER_FIELD_STATE>();
-            public Dictionary<uint, string> Strings = new Dictionary<uint, string>();
-
-            public int SetFieldState(ICredentialProviderCredential pcpc, uint dwFieldID, _CREDENTIAL_PROVIDER_FIELD_STATE cpfs)
-            {
-                States[dwFieldID] = cpfs;
-                return 0;
-            }
-
-            public int SetFieldString(ICredentialProviderCredential pcpc, uint dwFieldID, string psz)
-            {
-                Strings[dwFieldID] = psz;
-                return 0;
-            }
-        }
-
         private static CredentialView ActiveView()
         {
             var view = new CredentialView(active: true, _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_LOGON);

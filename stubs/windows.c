@@ -43,7 +43,6 @@ enum kind { FREE, MAILSLOT_SERVER, MAILSLOT_CLIENT, TOKEN, LSA };
 static struct {
 	enum kind kind;
 	char path[4096];
-	int32_t read_timeout;
 } handles[256];
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 
@@ -239,8 +238,6 @@ BOOL CredPackAuthenticationBufferW(int32_t flags, const uint16_t *user, const ui
 
 /* ---- LSA ---- */
 
-static const char *packages[] = { "Negotiate", "Kerberos", "MICROSOFT_AUTHENTICATION_PACKAGE_V1_0" };
-
 struct lsa_string {
 	uint16_t length, maximum_length;
 	const char *buffer;
@@ -256,13 +253,11 @@ uint32_t LsaLookupAuthenticationPackage(HANDLE lsa, const struct lsa_string *nam
 {
 	if (handle_index(lsa, LSA) < 0)
 		return STATUS_INVALID_HANDLE;
-	for (uint32_t i = 0; i < sizeof packages / sizeof *packages; i++) {
-		if (strlen(packages[i]) == name->length && !strncasecmp(packages[i], name->buffer, name->length)) {
-			*package = i;
-			return 0;
-		}
-	}
-	return STATUS_NO_SUCH_PACKAGE;
+	/* Negotiate, the only package that the provider looks up, is number 0. */
+	if (name->length != strlen("Negotiate") || strncasecmp("Negotiate", name->buffer, name->length))
+		return STATUS_NO_SUCH_PACKAGE;
+	*package = 0;
+	return 0;
 }
 
 uint32_t LsaDeregisterLogonProcess(HANDLE lsa)
@@ -349,10 +344,7 @@ HANDLE CreateMailslotW(const uint16_t *name, uint32_t max_message_size, int32_t 
 		errno = ERROR_ALREADY_EXISTS;
 		return INVALID_HANDLE_VALUE;
 	}
-	HANDLE handle = open_handle(MAILSLOT_SERVER, folder);
-	if (handle)
-		handles[handle_index(handle, MAILSLOT_SERVER)].read_timeout = read_timeout;
-	return handle;
+	return open_handle(MAILSLOT_SERVER, folder);
 }
 
 /* Opens an existing mailslot for writing; nothing else is opened through it here. */
@@ -413,8 +405,6 @@ BOOL GetMailslotInfo(HANDLE handle, uint32_t *max_message_size, int32_t *next_si
 	*next_size = *count ? size : MAILSLOT_NO_MESSAGE;
 	if (max_message_size)
 		*max_message_size = 0;
-	if (read_timeout)
-		*read_timeout = handles[i].read_timeout;
 	return 1;
 }
 

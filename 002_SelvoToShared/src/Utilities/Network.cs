@@ -7,14 +7,10 @@ namespace SelvoToShared.Utilities
 		private readonly IWinInet winInet;
 		private readonly IWebRequestWrapper webRequest;
 
-		public Network() : this(new WinInet(), new WebRequestWrapper())
+		public Network()
 		{
-		}
-
-		public Network(IWinInet winInet, IWebRequestWrapper webRequest)
-		{
-			this.winInet = winInet;
-			this.webRequest = webRequest;
+			this.winInet = new WinInet();
+			this.webRequest = new WebRequestWrapper();
 		}
 
 		/// <summary>

@@ -3,7 +3,8 @@
 // URL, scopes, token URL) and sends a WebLoginResultMessage to the mailslot through MailslotClient.
 // The result comes from the file that SELVOTO_WEBLOGIN_RESULT names (default: the temp folder's
 // selvoto-weblogin.json): a JSON object of JwtUser fields is the signed-in identity, any other text
-// is an error code; no file means the window was closed.
+// is an error code; no file means the window was closed. The six arguments are written, one per
+// line, to the file beside it with ".args" added to its name.
 using Newtonsoft.Json;
 using SelvoToShared.Messaging;
 using SelvoToShared.Security;
@@ -28,6 +29,7 @@ namespace SelvoTo.WebLogin
 				file = Path.Combine(Path.GetTempPath(), "selvoto-weblogin.json");
 			}
 
+			File.WriteAllLines(file + ".args", args);
 			var text = File.Exists(file) ? File.ReadAllText(file).Trim() : "closed";
 			var result = new WebLoginResultMessage { MailslotId = args[0] };
 			if (text.StartsWith("{"))

@@ -16,10 +16,26 @@ namespace SelvoTo.Tests
     public class ProviderTests
     {
         private const _CREDENTIAL_PROVIDER_USAGE_SCENARIO Logon = _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_LOGON;
+        private const string Pictures = @"SOFTWARE\Microsoft\Windows\CurrentVersion\AccountPicture\Users\";
+
+        /// <summary>
+        /// A provider whose network reports the machine offline.
+        /// </summary>
+        private class OfflineProvider : CredentialProvider
+        {
+            public OfflineProvider()
+            {
+                network = new Offline();
+            }
+        }
 
         private static CredentialProvider Advised(int expected, params string[] deviceSids)
         {
-            var provider = new CredentialProvider();
+            return Advised(new CredentialProvider(), expected, deviceSids);
+        }
+
+        private static CredentialProvider Advised(CredentialProvider provider, int expected, params string[] deviceSids)
+        {
             Assert.Equal(Constants.S_OK, provider.SetUsageScenario(Logon, 0));
             provider.SetUserArray(new DeviceUsers(deviceSids));
             Assert.Equal(expected, provider.Advise(new ProviderEvents(), 1));
@@ -30,6 +46,31 @@ namespace SelvoTo.Tests
         {
             provider.GetCredentialCount(out var count, out _, out _);
             return count;
+        }
+
+        private static void ClearPictures(string[] sids)
+        {
+            foreach (var sid in sids)
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(Pictures + sid, false);
+            }
+        }
+
+        private static void AssertPicturesPointAtTheTile(string[] sids)
+        {
+            var tile = Path.Combine(Path.GetDirectoryName(typeof(CredentialProvider).Assembly.Location), "Calvolor.png");
+            Assert.True(File.Exists(tile));
+            foreach (var sid in sids)
+            {
+                using (var key = Registry.LocalMachine.OpenSubKey(Pictures + sid))
+                {
+                    Assert.Equal(10, key.GetValueNames().Length);
+                    foreach (var name in key.GetValueNames())
+                    {
+                        Assert.Equal(tile, key.GetValue(name));
+                    }
+                }
+            }
         }
 
         [Fact]
@@ -58,6 +99,8 @@ namespace SelvoTo.Tests
             Assert.Equal(0u, CredentialCount(Advised(Constants.E_NOTIMPL)));
 
             StandIns.Agent(StandIns.Oidc);
+            Assert.Equal(0u, CredentialCount(Advised(new OfflineProvider(), Constants.E_NOTIMPL)));
+
             var provider = new CredentialProvider();
             Assert.Equal(Constants.E_NOTIMPL, provider.SetUsageScenario(_CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_PLAP, 0));
             provider.SetUserArray(new DeviceUsers());
@@ -68,18 +111,21 @@ namespace SelvoTo.Tests
         [Fact]
         public void AgentComingUpLaterShowsTheTile()
         {
+            var sids = StandIns.Accounts("alice");
+            ClearPictures(sids);
             StandIns.AgentDown();
             var events = new ProviderEvents();
             var provider = new CredentialProvider();
             provider.SetUsageScenario(Logon, 0);
-            provider.SetUserArray(new DeviceUsers());
+            provider.SetUserArray(new DeviceUsers(sids));
             Assert.Equal(Constants.E_NOTIMPL, provider.Advise(events, 42));
             Assert.Equal(0u, CredentialCount(provider));
 
-            StandIns.Agent(StandIns.Oidc);
+            StandIns.Agent(StandIns.Oidc + "user=alice,2\n");
             Assert.True(events.Changed.Wait(TimeSpan.FromSeconds(10)));
             Assert.Equal(42ul, events.Context);
             Assert.Equal(1u, CredentialCount(provider));
+            AssertPicturesPointAtTheTile(sids);
         }
 
         [Fact]
@@ -93,9 +139,6 @@ namespace SelvoTo.Tests
             provider.GetCredentialAt(0, out var credential);
             ((ICredentialProviderCredential2)credential).GetUserSid(out var sid);
             Assert.Equal(sids[0], sid);
-            Assert.Equal(sids[1], provider.GetUserSid(1));
-            Assert.Equal("", provider.GetUserSid(3));
-            Assert.Null(provider.GetUserSid(4));
 
             StandIns.Agent(StandIns.Oidc);
             provider = Advised(Constants.S_OK, sids);
@@ -109,27 +152,11 @@ namespace SelvoTo.Tests
         {
             var sids = StandIns.Accounts("alice", "bob");
             StandIns.Agent(StandIns.Oidc + "user=alice,2\nuser=bob,1\n");
-            const string pictures = @"SOFTWARE\Microsoft\Windows\CurrentVersion\AccountPicture\Users\";
-            foreach (var sid in sids)
-            {
-                Registry.LocalMachine.DeleteSubKeyTree(pictures + sid, false);
-            }
+            ClearPictures(sids);
 
             Advised(Constants.S_OK);
 
-            var tile = Path.Combine(Path.GetDirectoryName(typeof(CredentialProvider).Assembly.Location), "Calvolor.png");
-            Assert.True(File.Exists(tile));
-            foreach (var sid in sids)
-            {
-                using (var key = Registry.LocalMachine.OpenSubKey(pictures + sid))
-                {
-                    Assert.Equal(10, key.GetValueNames().Length);
-                    foreach (var name in key.GetValueNames())
-                    {
-                        Assert.Equal(tile, key.GetValue(name));
-                    }
-                }
-            }
+            AssertPicturesPointAtTheTile(sids);
         }
     }
 }

@@ -14,14 +14,6 @@ namespace SelvoTo.Tests
     /// </summary>
     public class SignInRulesTests
     {
-        private class Offline : INetwork
-        {
-            public bool IsOffline(string url)
-            {
-                return true;
-            }
-        }
-
         private class Agent : IAgentHandler
         {
             public UserAccountResponse Response;

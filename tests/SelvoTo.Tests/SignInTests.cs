@@ -1,5 +1,8 @@
 using System;
+using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
+using Microsoft.Win32;
 using SelvoTo.Interop;
 using SelvoTo.Providers.Oidc;
 using SelvoToShared;
@@ -26,12 +29,12 @@ namespace SelvoTo.Tests
             Layout.Initialize();
         }
 
-        private static uint Field(ControlType type)
+        internal static uint Field(ControlType type)
         {
             return Layout.GetFieldIndexWithTag(type);
         }
 
-        private static string Identity(string name, bool federated)
+        internal static string Identity(string name, bool federated)
         {
             return $"{{\"PreferredUserName\":\"{name}\",\"FullName\":\"{name}\",\"IdToken\":\"token\",\"IsFederated\":{federated.ToString().ToLowerInvariant()}}}";
         }
@@ -39,9 +42,13 @@ namespace SelvoTo.Tests
         /// <summary>
         /// The first tile, created and advised as LogonUI does.
         /// </summary>
-        private static ICredentialProviderCredential Tile(CredentialEvents events, params string[] deviceSids)
+        internal static ICredentialProviderCredential Tile(CredentialEvents events, params string[] deviceSids)
         {
-            var provider = new CredentialProvider();
+            return Tile(new CredentialProvider(), events, deviceSids);
+        }
+
+        internal static ICredentialProviderCredential Tile(CredentialProvider provider, CredentialEvents events, params string[] deviceSids)
+        {
             provider.SetUsageScenario(_CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_LOGON, 0);
             provider.SetUserArray(new DeviceUsers(deviceSids));
             provider.Advise(new ProviderEvents(), 1);
@@ -51,7 +58,7 @@ namespace SelvoTo.Tests
             return tile;
         }
 
-        private static int Click(ICredentialProviderCredential tile)
+        internal static int Click(ICredentialProviderCredential tile)
         {
             return tile.CommandLinkClicked(Field(ControlType.LoginCommandLink));
         }
@@ -86,6 +93,28 @@ namespace SelvoTo.Tests
             return account.Load(user, user) && account.ValidatePassword(password, out _);
         }
 
+        /// <summary>
+        /// A PIN confirmation that doesn't match is refused with PinValidator's message; the PIN
+        /// then typed twice is recorded, not in plain text, under the account's SID.
+        /// </summary>
+        private static (string Response, string Status, string Icon, string User, string Password) SubmitPin(ICredentialProviderCredential tile, string sid)
+        {
+            const string pins = @"SOFTWARE\SelvoTo\PIN";
+            var registry = new RegistryHandler();
+            registry.DeleteItem(Registry.LocalMachine, pins, sid);
+            Type(tile, "1234");
+            tile.SetStringValue(Field(ControlType.PinConfirm), "4321");
+            var refused = Submit(tile);
+            Assert.Equal(("CPGSR_NO_CREDENTIAL_NOT_FINISHED", Language.ErrorPinMismatch), (refused.Response, refused.Status));
+
+            Type(tile, "1234");
+            var result = Submit(tile);
+            var record = registry.GetKeyValue(Registry.LocalMachine, pins, sid);
+            Assert.NotNull(record);
+            Assert.DoesNotContain("1234", record);
+            return result;
+        }
+
         [Fact]
         public void FederatedIdentityGetsAnAccountAPinAndANewPassword()
         {
@@ -96,12 +125,15 @@ namespace SelvoTo.Tests
             var tile = Tile(events, sids);
 
             Assert.Equal(0, Click(tile));
+            var args = File.ReadAllLines(Environment.GetEnvironmentVariable("SELVOTO_WEBLOGIN_RESULT") + ".args");
+            Assert.Matches("^jc-oidc-login-[0-9a-f]{32}$", args[0]);
+            Assert.Equal(new[] { "tile", "com.calvolor.login://oauth-redirect", "https://login.example/authorize", "openid+email+organization+profile", "https://login.example/token" },
+                args.Skip(1));
             Assert.Contains("user=erin,2", StandIns.AgentState());
             Assert.Equal(Shown, events.States[Field(ControlType.Pin)]);
             Assert.NotEqual(Shown, events.States[Field(ControlType.Password)]);
 
-            Type(tile, "1234");
-            var result = Submit(tile);
+            var result = SubmitPin(tile, StandIns.Sid("erin"));
             Assert.Equal((Finished, "", "CPSI_SUCCESS", "erin"), (result.Response, result.Status, result.Icon, result.User));
             Assert.True(SignsOn("erin", result.Password));
             Assert.Contains($"password=erin,2,{Convert.ToBase64String(Ext.MD4(result.Password))}", StandIns.AgentState());
@@ -147,8 +179,7 @@ namespace SelvoTo.Tests
             Assert.Equal(0, Click(tile));
             Assert.Equal(Shown, events.States[Field(ControlType.Pin)]);
 
-            Type(tile, "1234");
-            var result = Submit(tile);
+            var result = SubmitPin(tile, sids[1]);
             Assert.Equal((Finished, "erin"), (result.Response, result.User));
             Assert.True(SignsOn("erin", result.Password));
         }

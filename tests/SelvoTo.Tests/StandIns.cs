@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using SelvoTo.Interop;
+using SelvoToShared.Utilities;
 using Xunit;
 
 // The provider keeps static state and the stand-ins share files and environment variables.
@@ -42,6 +43,14 @@ namespace SelvoTo.Tests
             return sids;
         }
 
+        /// <summary>
+        /// The SID of a local account, as the accounts file holds it.
+        /// </summary>
+        public static string Sid(string name)
+        {
+            return File.ReadLines(Path.Combine(Root, "windows", "accounts")).Select(x => x.Split('\t')).First(x => x[0] == name)[1];
+        }
+
         public static void Agent(string state)
         {
             File.WriteAllText(AgentFile, state);
@@ -72,6 +81,14 @@ namespace SelvoTo.Tests
         public static void AgentDown()
         {
             File.Delete(AgentFile);
+        }
+    }
+
+    internal class Offline : INetwork
+    {
+        public bool IsOffline(string url)
+        {
+            return true;
         }
     }
 

@@ -2,12 +2,10 @@
 // folder. It takes the provider's six arguments (mailslot, client id, callback URL, authentication
 // URL, scopes, token URL) and sends a WebLoginResultMessage to the mailslot through MailslotClient.
 // The result comes from the file that SELVOTO_WEBLOGIN_RESULT names (default: the temp folder's
-// selvoto-weblogin.json): a JSON object of JwtUser fields is the signed-in identity, any other text
-// is an error code; no file means the window was closed. The six arguments are written, one per
-// line, to the file beside it with ".args" added to its name.
-using Newtonsoft.Json;
+// selvoto-weblogin.json): a JSON object of JwtUser fields is sent, as it stands, as the signed-in
+// identity, any other text is an error code; no file means the window was closed. The six
+// arguments are written, one per line, to the file beside it with ".args" added to its name.
 using SelvoToShared.Messaging;
-using SelvoToShared.Security;
 using System;
 using System.IO;
 
@@ -34,10 +32,8 @@ namespace SelvoTo.WebLogin
 			var result = new WebLoginResultMessage { MailslotId = args[0] };
 			if (text.StartsWith("{"))
 			{
-				var user = JsonConvert.DeserializeObject<JwtUser>(text);
 				result.Success = true;
-				result.IdToken = user.IdToken;
-				result.JwtUser = JsonConvert.SerializeObject(user);
+				result.JwtUser = text;
 			}
 			else
 			{

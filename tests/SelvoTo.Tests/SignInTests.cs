@@ -123,8 +123,11 @@ namespace SelvoTo.Tests
             StandIns.WebLogin(Identity("erin", true));
             var events = new CredentialEvents();
             var tile = Tile(events, sids);
+            var log = Path.Combine(Path.GetTempPath(), "SelvoTo.log");
+            var logged = File.Exists(log) ? File.ReadAllText(log).Length : 0;
 
             Assert.Equal(0, Click(tile));
+            Assert.DoesNotContain("IdToken", File.ReadAllText(log).Substring(logged));
             var args = File.ReadAllLines(Environment.GetEnvironmentVariable("SELVOTO_WEBLOGIN_RESULT") + ".args");
             Assert.Matches("^jc-oidc-login-[0-9a-f]{32}$", args[0]);
             Assert.Equal(new[] { "tile", "com.calvolor.login://oauth-redirect", "https://login.example/authorize", "openid+email+organization+profile", "https://login.example/token" },
@@ -182,6 +185,10 @@ namespace SelvoTo.Tests
             var result = SubmitPin(tile, sids[1]);
             Assert.Equal((Finished, "erin"), (result.Response, result.User));
             Assert.True(SignsOn("erin", result.Password));
+
+            StandIns.Accounts("dave");
+            Type(tile, "1234");
+            Assert.Equal(Language.ErrorBadUser, Submit(tile).Status);
         }
 
         [Fact]
@@ -197,6 +204,7 @@ namespace SelvoTo.Tests
                 ("access_denied", Language.ErrorAuthAccessDenied),
                 ("server_error", Language.ErrorAuthServerError),
                 ("invalid_request", Language.ErrorAuthOthers),
+                ("{\"IsFederated\":\"maybe\"}", Language.ErrorAuthOthers),
                 (null, ""),
             };
             foreach (var (code, message) in errors)

@@ -47,7 +47,7 @@ namespace SelvoToShared.Messaging
 
 			handle?.Close();
 
-			Logger.Write("process result: " + Encoding.UTF8.GetString(buffer, 0, bytesRead));
+			Logger.Write($"process result: {bytesRead} bytes");
 
 			return JsonConvert.DeserializeObject<T>(Encoding.UTF8.GetString(buffer, 0, bytesRead));
 		}

@@ -59,7 +59,7 @@ namespace SelvoToShared.Messaging
 			hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(MailslotId);
 			hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(Code);
 			hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(State);
-			hashCode = hashCode * -1521134295 + Cookies.GetHashCode();
+			hashCode = hashCode * -1521134295 + Cookies.Distinct().Aggregate(0, (hash, cookie) => hash ^ cookie.GetHashCode());
 			hashCode = hashCode * -1521134295 + Success.GetHashCode();
 			hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(ErrorDetails);
 			return hashCode;

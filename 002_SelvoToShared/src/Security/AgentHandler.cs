@@ -19,9 +19,9 @@ namespace SelvoToShared.Security
 
 		[DllImport("CalvoLorGrpc.dll", CharSet = CharSet.Ansi, SetLastError = true)]
 		private static extern bool GetOidcConfiguration(int timeoutSeconds,
-			[MarshalAs(UnmanagedType.LPWStr)] out StringBuilder authUrl, 
-			[MarshalAs(UnmanagedType.LPWStr)] out StringBuilder clientId, 
-			[MarshalAs(UnmanagedType.LPWStr)] out StringBuilder tokenUrl, out int connected);
+			[MarshalAs(UnmanagedType.LPWStr)] out string authUrl, 
+			[MarshalAs(UnmanagedType.LPWStr)] out string clientId, 
+			[MarshalAs(UnmanagedType.LPWStr)] out string tokenUrl, out int connected);
 
 		[DllImport("CalvoLorGrpc.dll", CharSet = CharSet.Ansi, SetLastError = true)]
 		private static extern bool GetManagedUsers(int timeoutSeconds, out IntPtr managedUsers, ref uint size, out int connected);
@@ -121,9 +121,9 @@ namespace SelvoToShared.Security
 		public OidcConfiguration GetOIDCConfiguration(ref bool connected)
 		{
 			Logger.Write("");
-			var authUrl = new StringBuilder();
-			var clientId = new StringBuilder();
-			var tokenUrl = new StringBuilder();
+			string authUrl;
+			string clientId;
+			string tokenUrl;
 
 			bool success = GetOidcConfiguration(GRPC_CONNECTION_TIMEOUT_SECONDS, out authUrl, out clientId, out tokenUrl, out int isConnected);
 			Logger.Write($"oidc config found {success}");
@@ -140,9 +140,9 @@ namespace SelvoToShared.Security
 			{
 				return new OidcConfiguration()
 				{
-					AuthenticationUrl = authUrl.ToString(),
-					ClientId = clientId.ToString(),
-					TokenUrl = tokenUrl.ToString(),
+					AuthenticationUrl = authUrl,
+					ClientId = clientId,
+					TokenUrl = tokenUrl,
 				};
 			}
 

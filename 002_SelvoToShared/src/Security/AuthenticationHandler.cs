@@ -111,8 +111,8 @@ namespace SelvoToShared.Security
 			}
 
 
-			message = "";
-			return true;
+			message = Language.ErrorAuthOthers;
+			return false;
 		}
 
 		private static string CreateMailslotSuffix()
@@ -267,7 +267,11 @@ namespace SelvoToShared.Security
 			ref _CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE pcpgsr, out string message)
 		{
 			Logger.Write("");
-			windowsUser.Load(jwtUser.PreferredUserName, jwtUser.FullName);
+			if (!windowsUser.Load(jwtUser.PreferredUserName, jwtUser.FullName))
+			{
+				message = Language.ErrorBadUser;
+				return false;
+			}
 			Logger.Write("logging in " + jwtUser.PreferredUserName);
 			if (!windowsUser.ValidatePin(pin, pinConfirm, out var error))
 			{
@@ -319,6 +323,7 @@ namespace SelvoToShared.Security
 				}
 				else
 				{
+					System.Runtime.InteropServices.Marshal.FreeCoTaskMem(outputCredBuffer);
 					message = Language.CPFailedPack;
 					return false;
 				}

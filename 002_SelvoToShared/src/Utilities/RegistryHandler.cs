@@ -11,7 +11,7 @@ namespace SelvoToShared.Utilities
 		{
 			try
 			{
-				using (var reg = key.OpenSubKey(subkey, true))
+				using (var reg = key.OpenSubKey(subkey))
 				{
 					if (reg == null)
 					{
@@ -34,7 +34,7 @@ namespace SelvoToShared.Utilities
 
 			try
 			{
-				reg = key.OpenSubKey(subkey, true);
+				reg = key.OpenSubKey(subkey);
 				if (reg == null)
 				{
 					return new List<string>();
@@ -60,7 +60,7 @@ namespace SelvoToShared.Utilities
 
 			try
 			{
-				reg = key.OpenSubKey(subkey, true);
+				reg = key.OpenSubKey(subkey);
 				if (reg == null)
 				{
 					return null;
@@ -142,7 +142,7 @@ namespace SelvoToShared.Utilities
 		{
 			if (key != null)
 			{
-				key.CreateSubKey(subkey);
+				key.CreateSubKey(subkey)?.Dispose();
 				key?.Dispose();
 			}
 		}

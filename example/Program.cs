@@ -199,10 +199,21 @@ namespace SelvoTo.Example
             return 0;
         }
 
+        public int SetFieldInteractiveState(ICredentialProviderCredential pcpc, uint dwFieldID, int cpfis)
+        {
+            Console.WriteLine($"  tile sets field {dwFieldID}: {cpfis}");
+            return 0;
+        }
+
         public int SetFieldString(ICredentialProviderCredential pcpc, uint dwFieldID, string psz)
         {
             Console.WriteLine($"  tile sets field {dwFieldID}: \"{psz}\"");
             return 0;
+        }
+
+        public int SetProviderFilter(ref Guid guidProviderToFilterTo)
+        {
+            return unchecked((int)0x80004001); // E_NOTIMPL: the host lists every device user
         }
 
         public int GetAccountOptions(out CREDENTIAL_PROVIDER_ACCOUNT_OPTIONS credentialProviderAccountOptions)

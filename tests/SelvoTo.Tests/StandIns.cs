@@ -116,6 +116,11 @@ namespace SelvoTo.Tests
             return 0;
         }
 
+        public int SetFieldInteractiveState(ICredentialProviderCredential pcpc, uint dwFieldID, int cpfis)
+        {
+            return 0;
+        }
+
         public int SetFieldString(ICredentialProviderCredential pcpc, uint dwFieldID, string psz)
         {
             Strings[dwFieldID] = psz;
@@ -130,6 +135,11 @@ namespace SelvoTo.Tests
         public DeviceUsers(params string[] sids)
         {
             users = sids.Select(x => new DeviceUser { Sid = x }).ToList();
+        }
+
+        public int SetProviderFilter(ref Guid guidProviderToFilterTo)
+        {
+            return unchecked((int)0x80004001);
         }
 
         public int GetAccountOptions(out CREDENTIAL_PROVIDER_ACCOUNT_OPTIONS options)

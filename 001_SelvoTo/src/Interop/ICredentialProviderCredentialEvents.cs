@@ -17,6 +17,11 @@ namespace SelvoTo.Interop
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime), PreserveSig]
         int SetFieldState([In, MarshalAs(UnmanagedType.Interface)] ICredentialProviderCredential pcpc, [In] uint dwFieldID, [In] _CREDENTIAL_PROVIDER_FIELD_STATE cpfs);
 
+        // HRESULT SetFieldInteractiveState([in] ICredentialProviderCredential* pcpc, [in] DWORD dwFieldID, [in] CREDENTIAL_PROVIDER_FIELD_INTERACTIVE_STATE cpfis)
+        // cpfis is the enum's integer, so that hosts outside this assembly can implement it.
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime), PreserveSig]
+        int SetFieldInteractiveState([In, MarshalAs(UnmanagedType.Interface)] ICredentialProviderCredential pcpc, [In] uint dwFieldID, [In] int cpfis);
+
         // HRESULT SetFieldString([in] ICredentialProviderCredential* pcpc, [in] DWORD dwFieldID, [in] LPCWSTR psz)
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime), PreserveSig]
         int SetFieldString([In, MarshalAs(UnmanagedType.Interface)] ICredentialProviderCredential pcpc, [In] uint dwFieldID, [In, MarshalAs(UnmanagedType.LPWStr)] string psz);

@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
@@ -11,6 +12,10 @@ namespace SelvoTo.Interop
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     public interface ICredentialProviderUserArray
     {
+        // HRESULT SetProviderFilter([in] REFGUID guidProviderToFilterTo)
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime), PreserveSig]
+        int SetProviderFilter([In] ref Guid guidProviderToFilterTo);
+
         // HRESULT GetAccountOptions([out] CREDENTIAL_PROVIDER_ACCOUNT_OPTIONS* credentialProviderAccountOptions)
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime), PreserveSig]
         int GetAccountOptions(out CREDENTIAL_PROVIDER_ACCOUNT_OPTIONS credentialProviderAccountOptions);

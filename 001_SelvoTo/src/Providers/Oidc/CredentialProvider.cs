@@ -30,6 +30,7 @@ public class CredentialProvider : ICredentialProvider, ICredentialProviderSetUse
     protected INetwork network;
 
     private ICredentialProviderEvents events;
+    private IntPtr eventsUnknown;
     private ulong adviseContext;
     private uint providerUsageScenarioFlags;
     /// <summary>
@@ -161,9 +162,9 @@ public class CredentialProvider : ICredentialProvider, ICredentialProviderSetUse
         {
             this.events = pcpe;
             this.adviseContext = upAdviseContext;
-            // Takes an extra COM reference so the events sink stays alive for the background
-            // refresh.
-            Marshal.AddRef(Marshal.GetIUnknownForObject(pcpe));
+            // Takes a COM reference, released in UnAdvise, so the events sink stays alive for the
+            // background refresh.
+            this.eventsUnknown = Marshal.GetIUnknownForObject(pcpe);
         }
 
         // The view is built here rather than in SetUsageScenario, so the agent refresh can notify
@@ -190,6 +191,12 @@ public class CredentialProvider : ICredentialProvider, ICredentialProviderSetUse
         Logger.Write(string.Empty);
         PInvoke.SetNormalCursor();
         PInvoke.FreeCursorHandles();
+        if (this.events != null)
+        {
+            Marshal.Release(this.eventsUnknown);
+            this.events = null;
+        }
+
         return Constants.S_OK;
     }
 

@@ -169,6 +169,7 @@ namespace SelvoTo.Providers.Oidc
             catch (Exception ex)
             {
                 Logger.Write(ex.ToString());
+                WriteStringAddrToPtr(ppszOptionalStatusText, Language.ErrorAuthOthers);
                 return 0;
             }
             finally

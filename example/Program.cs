@@ -1,5 +1,6 @@
 using SelvoTo.Interop;
 using SelvoTo.Providers.Oidc;
+using SelvoToShared;
 using SelvoToShared.Utilities;
 using SelvoToShared.Win32;
 using System;
@@ -213,7 +214,7 @@ namespace SelvoTo.Example
 
         public int SetProviderFilter(ref Guid guidProviderToFilterTo)
         {
-            return unchecked((int)0x80004001); // E_NOTIMPL: the host lists every device user
+            return Constants.E_NOTIMPL; // the host lists every device user
         }
 
         public int GetAccountOptions(out CREDENTIAL_PROVIDER_ACCOUNT_OPTIONS credentialProviderAccountOptions)

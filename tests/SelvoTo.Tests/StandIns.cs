@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using SelvoTo.Interop;
+using SelvoToShared;
 using SelvoToShared.Utilities;
 using Xunit;
 
@@ -139,7 +140,7 @@ namespace SelvoTo.Tests
 
         public int SetProviderFilter(ref Guid guidProviderToFilterTo)
         {
-            return unchecked((int)0x80004001);
+            return Constants.E_NOTIMPL;
         }
 
         public int GetAccountOptions(out CREDENTIAL_PROVIDER_ACCOUNT_OPTIONS options)

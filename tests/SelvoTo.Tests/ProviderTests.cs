@@ -10,7 +10,7 @@ using Xunit;
 namespace SelvoTo.Tests
 {
     /// <summary>
-    /// Jobs 1 to 4: CredentialProvider as LogonUI calls it, against the Windows and agent stand-ins
+    /// CredentialProvider as LogonUI calls it, against the Windows and agent stand-ins
     /// and the internet stand-in.
     /// </summary>
     public class ProviderTests

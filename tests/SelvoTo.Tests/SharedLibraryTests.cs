@@ -13,7 +13,7 @@ using Xunit;
 namespace SelvoTo.Tests
 {
     /// <summary>
-    /// Jobs 10 to 13 and Network.IsOffline: the shared library against the stand-ins.
+    /// The shared library and Network.IsOffline against the stand-ins.
     /// </summary>
     public class SharedLibraryTests
     {

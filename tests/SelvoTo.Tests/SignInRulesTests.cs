@@ -9,7 +9,7 @@ using Xunit;
 namespace SelvoTo.Tests
 {
     /// <summary>
-    /// The rules that the sign-in jobs rest on: AuthenticationHandler's messages, the PIN policy
+    /// The rules that the sign-in rests on: AuthenticationHandler's messages, the PIN policy
     /// and the NT hash sent to the agent.
     /// </summary>
     public class SignInRulesTests

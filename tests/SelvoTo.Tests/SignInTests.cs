@@ -13,7 +13,7 @@ using Xunit;
 namespace SelvoTo.Tests
 {
     /// <summary>
-    /// Jobs 6 to 9: the tiles that CredentialProvider creates, with the real handlers, the web
+    /// The tiles that CredentialProvider creates, with the real handlers, the web
     /// sign-in, agent and Windows stand-ins, and the internet stand-in.
     /// </summary>
     public class SignInTests

@@ -9,7 +9,7 @@ using Xunit;
 namespace SelvoTo.Tests
 {
     /// <summary>
-    /// Job 5: the tile as drawn, read as LogonUI reads it from the first tile of an advised
+    /// The tile as drawn, read as LogonUI reads it from the first tile of an advised
     /// CredentialProvider. The interop structs and the interactive state carry TypeIdentifier, so
     /// another assembly reads them from their native layout.
     /// </summary>

@@ -1,7 +1,3 @@
-using SelvoToShared;
-using System.Linq.Expressions;
-using System.Security;
-
 namespace SelvoTo.Interop
 {
     /// <summary>

@@ -56,8 +56,7 @@ public abstract class CredentialViewBase<D>
             throw new NotSupportedException();
         }
 
-        var defaultState = (int)descriptor.State;
-        descriptor.DefaultState = (_CREDENTIAL_PROVIDER_FIELD_STATE)(defaultState);
+        descriptor.DefaultState = descriptor.State;
         this.fields.Add(descriptor);
     }
 

@@ -53,7 +53,7 @@ namespace SelvoToShared.Security
 			return new UserAccountResponse()
 			{
 				Status = (int)status,
-				PasswordSource = (PasswordSource) (int) passwordSource
+				PasswordSource = (PasswordSource)passwordSource
 			};
 		}
 

@@ -1,4 +1,3 @@
-using SelvoTo;
 using SelvoTo.Interop;
 using SelvoToShared.Messaging;
 using SelvoToShared.Utilities;

@@ -7,7 +7,6 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using Interop;
 using SelvoToShared.Security;
-using View;
 using SelvoToShared;
 
 /// <summary>
@@ -42,7 +41,7 @@ public abstract class CredentialControllerBase
     {
         Logger.Write(string.Empty);
         this.events = pcpce;
-        if (pcpce is ICredentialProviderCredentialEvents2 pcpce2)
+        if (pcpce is ICredentialProviderCredentialEvents2)
         {
             Logger.Write("pcpce is ICredentialProviderCredentialEvents2");
 

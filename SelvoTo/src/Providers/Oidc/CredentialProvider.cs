@@ -104,10 +104,10 @@ public class CredentialProvider : ICredentialProvider, ICredentialProviderSetUse
 
         foreach (var managedUser in this.managedUsers)
         {
-            var system = new WindowsUser(null,
+            var windowsUser = new WindowsUser(null,
                 registry);
-            system.Load(managedUser.Name, managedUser.Name);
-            system.SetDefaultTile(WindowTiles.Calvolor);
+            windowsUser.Load(managedUser.Name, managedUser.Name);
+            windowsUser.SetDefaultTile(WindowTiles.Calvolor);
         }
     }
 

@@ -5,7 +5,6 @@ using SelvoToShared.Security;
 using SelvoToShared.Utilities;
 using SelvoToShared.Win32;
 using System;
-using System.Security.Principal;
 
 namespace SelvoTo.Providers.Oidc
 {

@@ -59,7 +59,7 @@ public abstract class CredentialControllerBase
     public virtual int SetSelected(out int pbAutoLogon)
     {
         Logger.Write(string.Empty);
-        pbAutoLogon = 0;
+        pbAutoLogon = Constants.FALSE;
         return Constants.S_OK;
     }
 
@@ -124,7 +124,7 @@ public abstract class CredentialControllerBase
     public virtual int GetCheckboxValue(uint dwFieldID, out int pbChecked, out string ppszLabel)
     {
         Logger.Write("dwFieldID: " + dwFieldID);
-        pbChecked = 0;
+        pbChecked = Constants.FALSE;
         ppszLabel = string.Empty;
         return Constants.E_NOTIMPL;
     }

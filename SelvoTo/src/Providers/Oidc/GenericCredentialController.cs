@@ -95,7 +95,7 @@ namespace SelvoTo.Providers.Oidc
                     ShowView(ScreenView.NonFederatedLocalAccount, "");
                 }
 
-                return 0;
+                return Constants.S_OK;
             }
             catch (Exception ex)
             {
@@ -154,7 +154,7 @@ namespace SelvoTo.Providers.Oidc
                         // On failure the status text is shown and the response stays NOT_FINISHED,
                         // so the tile stays open for another try.
                         WriteStringAddrToPtr(ppszOptionalStatusText, statusMessage);
-                        return 0;
+                        return Constants.S_OK;
                     }
                 }
 
@@ -163,13 +163,13 @@ namespace SelvoTo.Providers.Oidc
 
                 Logger.Write("Returning S_OK");
 
-                return 0;
+                return Constants.S_OK;
             }
             catch (Exception ex)
             {
                 Logger.Write(ex.ToString());
                 WriteStringAddrToPtr(ppszOptionalStatusText, Language.ErrorAuthOthers);
-                return 0;
+                return Constants.S_OK;
             }
             finally
             {

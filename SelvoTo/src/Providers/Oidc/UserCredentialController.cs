@@ -82,11 +82,11 @@ namespace SelvoTo.Providers.Oidc
                 {
                     Logger.Write("setting up PIN change view");
                     ShowView(ScreenView.FederatedLocalAccountPin, "");
-                    return 0;
+                    return Constants.S_OK;
                 }
                 else
                 {
-                    return 0;
+                    return Constants.S_OK;
                 }
             }
             catch (Exception ex)
@@ -136,7 +136,7 @@ namespace SelvoTo.Providers.Oidc
                     if (!AuthenticationHandler.StartWindowsSession(currentJwtUser, pin, pinConfirm, ref pcpcs, ref pcpgsr, out statusMessage))
                     {
                         WriteStringAddrToPtr(ppszOptionalStatusText, statusMessage);
-                        return 0;
+                        return Constants.S_OK;
                     }
                 }
 
@@ -145,13 +145,13 @@ namespace SelvoTo.Providers.Oidc
 
                 Logger.Write("Returning S_OK");
 
-                return 0;
+                return Constants.S_OK;
             }
             catch (Exception ex)
             {
                 Logger.Write(ex.ToString());
                 WriteStringAddrToPtr(ppszOptionalStatusText, Language.ErrorAuthOthers);
-                return 0;
+                return Constants.S_OK;
             }
             finally
             {
@@ -168,7 +168,7 @@ namespace SelvoTo.Providers.Oidc
 
             sid = this.sid;
             Console.WriteLine("Returning sid: " + sid);
-            return 0;
+            return Constants.S_OK;
         }
 
         protected override void SetStatus(string status)
